@@ -51,7 +51,7 @@ public static class DnscryptConfigBuilder
             int v4 = 0, v6 = 0;
             foreach (var a in addrs)
             {
-                bool isV6 = a.AddressFamily == AddressFamily.InterNetworkV6;
+                bool isV6 = a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6;
                 // Each family has its own counter. Two IPv4 and one IPv6 with name "x" give
                 // "x-v4", "x-v4-1" and "x-v6".
                 int n = isV6 ? v6++ : v4++;
@@ -93,10 +93,10 @@ public static class DnscryptConfigBuilder
     {
         // OrderBy is stable, so addresses keep their given order within each family.
         var addrs = (pinnedAddresses ?? Array.Empty<IPAddress>())
-            .OrderBy(a => a.AddressFamily == AddressFamily.InterNetworkV6 ? 1 : 0).ToList();
+            .OrderBy(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? 1 : 0).ToList();
         if (!allowIpv6)
         {
-            var v4Only = addrs.Where(a => a.AddressFamily != AddressFamily.InterNetworkV6).ToList();
+            var v4Only = addrs.Where(a => a.AddressFamily != System.Net.Sockets.AddressFamily.InterNetworkV6).ToList();
             // If IPv6 is disallowed but only IPv6 addresses were pinned, they are kept, so the
             // result is not empty and pinning is not lost.
             if (v4Only.Count > 0) addrs = v4Only;

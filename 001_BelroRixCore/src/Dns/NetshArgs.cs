@@ -12,7 +12,7 @@ public static class NetshArgs
     /// <summary>
     /// Every family other than IPv4 maps to ipv6.
     /// </summary>
-    private static string Proto(AddressFamily f) => f != AddressFamily.IPv4 ? "ipv6" : "ipv4";
+    private static string Proto(AddressFamily f) => f != AddressFamily.Ipv4 ? "ipv6" : "ipv4";
 
     // Quotes would end the quoted name early and let the rest become extra arguments.
     private static string Name(string iface) => (iface ?? "").Replace("\"", "");
