@@ -1,9 +1,72 @@
 using System.Net.Http;
+using System.Text;
 using System.Text.Json;
 using BelroRix.Core;
 using BelroRix.Core.Backend;
+using BelroRix.Core.Configuration;
 
 namespace BelroRix.Core.Backend;
+
+/// <summary>
+/// The device endpoints: registration by code and the periodic check-in. Built like
+/// <see cref="NativeAuthClient"/>: one client per call from the handler factory, 10-second timeout.
+/// </summary>
+public sealed class BackendClient : IApiClient
+{
+    private readonly Func<HttpMessageHandler> _handlerFactory;
+
+    public BackendClient(Func<HttpMessageHandler>? handlerFactory = null) =>
+        _handlerFactory = handlerFactory ?? (() => new HttpClientHandler());
+
+    public Task<RegisterDeviceResponse> RegisterAsync(DeviceRegistrationRequest request, string baseUrl, CancellationToken ct = default)
+        => PostAsync<RegisterDeviceResponse>("api/v1/devices/register", JsonSerializer.Serialize(request), baseUrl, ct);
+
+    public Task<DeviceCheckResponse> CheckAsync(DeviceCheckRequest request, string baseUrl, CancellationToken ct = default)
+        => PostAsync<DeviceCheckResponse>("api/v1/devices/check", JsonSerializer.Serialize(request), baseUrl, ct);
+
+    private async Task<T> PostAsync<T>(string path, string json, string baseUrl, CancellationToken ct)
+    {
+        using var http = new HttpClient(_handlerFactory()) { Timeout = TimeSpan.FromSeconds(10) };
+        using var content = new StringContent(json, Encoding.UTF8, "application/json");
+        HttpResponseMessage response;
+        try
+        {
+            response = await http.PostAsync(BackendConstants.BuildUrl(baseUrl, path), content, ct);
+        }
+        catch (OperationCanceledException ex) when (!ct.IsCancellationRequested)
+        {
+            // The client's own timeout is a failed call, not the caller's cancellation.
+            throw new BackendException("Backend request timed out", null, ex);
+        }
+        using (response)
+        {
+            var body = await response.Content.ReadAsStringAsync(ct);
+            if (!response.IsSuccessStatusCode)
+            {
+                var preview = body.Length <= 300 ? body : body[..300] + "…";
+                // An error page that is not JSON came from something between us and the backend
+                // (captive portal, proxy), so its 401/403 says nothing about this device.
+                throw new BackendException($"{(int)response.StatusCode} {response.ReasonPhrase}: {preview}",
+                    (int)response.StatusCode, isNetworkInterception: !IsJson(body));
+            }
+            return JsonSerializer.Deserialize<T>(body)
+                ?? throw new BackendException("Empty/invalid response: " + body);
+        }
+    }
+
+    private static bool IsJson(string body)
+    {
+        try
+        {
+            using var _ = JsonDocument.Parse(body);
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+}
 
 /// <summary>
 /// The gateway and appSettings fields take their null defaults when the reply omits them.
