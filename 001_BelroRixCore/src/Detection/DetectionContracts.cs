@@ -4,6 +4,8 @@ public enum NicKind
 {
     Ethernet,
     Wifi,
+    Loopback,
+    Tunnel,
     Other,
 }
 
@@ -35,6 +37,9 @@ public interface ITxtResolver
 
 public interface INetworkInterfaceProvider
 {
+    /// <summary>The adapters that are up.</summary>
+    IReadOnlyList<NicInfo> GetInterfaces();
+
     /// <summary>Whether an up adapter holds a global-scope IPv6 address.</summary>
     bool HasGlobalIpv6();
 }
