@@ -487,7 +487,7 @@ public partial class MainWindow : Window
         SetRegistrationNotice("Registering…");
         try
         {
-            var response = await _ipc.SendAsync(new IpcRequest(IpcCommand.RegisterHandoff, null, CustomServerOrNull(), code));
+            var response = await _ipc.SendAsync(new IpcRequest(IpcCommand.RegisterWithHandoff, null, CustomServerOrNull(), code));
             if (response is { Ok: true })
             {
                 SetRegistrationNotice(null);
@@ -510,7 +510,7 @@ public partial class MainWindow : Window
         ShowSwitching(_isActive ? "Pausing…" : "Enabling…");
         try
         {
-            var response = await _ipc.SendAsync(new IpcRequest(_isActive ? IpcCommand.Pause : IpcCommand.Resume));
+            var response = await _ipc.SendAsync(new IpcRequest(_isActive ? IpcCommand.Disable : IpcCommand.Enable));
             // A policy refusal comes back as ok:false with the current status;
             // surface it instead of refreshing.
             if (response is { Ok: false } refused)

@@ -185,7 +185,7 @@ public sealed class AgentWorker : BackgroundService
             await _applier.RestoreAllAsync(ct);
             _ids.Clear();
             _prot.SetPolicy(AppTogglePolicy.None);
-            _status.State = AgentState.Unregistered;
+            _status.State = await _coordinator.ApplyProtectionAsync(ct);
             _log.LogInformation("deregistered: DNS restored, registration cleared");
         }
         finally
