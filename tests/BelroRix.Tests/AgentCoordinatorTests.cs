@@ -88,84 +88,72 @@ public class AgentCoordinatorTests : IDisposable
         await coordinator.CheckInAsync();
         Assert.Equal(new AppTogglePolicy(false, true, true), _prot.Policy);
     }
-}
-
-public class ApplyProtectionTests : IDisposable
-{
-    private readonly TempDir _dir = new();
-    private readonly JsonDeviceIdentityStore _ids;
-    private readonly JsonProtectionStateStore _prot;
-    private readonly FakeApplier _applier = new();
-    private readonly AgentStatusHolder _status = new();
-    private readonly AgentCoordinator _coordinator;
-
-    public ApplyProtectionTests()
-    {
-        _ids = new JsonDeviceIdentityStore(_dir.Path);
-        _prot = new JsonProtectionStateStore(_dir.Path);
-        _ids.Save(new DeviceIdentity("id-1", "dev-1", "http://backend.test", "https://doh.example/q", null, "192.0.2.1"));
-        _coordinator = new AgentCoordinator(new BackendClient(), _ids, _applier, new FakeSystemInfo(), _prot, _status);
-    }
-
-    public void Dispose() => _dir.Dispose();
 
     [Fact]
     public async Task Unregistered_and_toggled_off_devices_are_not_protected()
     {
+        Registered();
+        var coordinator = Coordinator();
         _prot.SetProtectionEnabled(false);
-        Assert.Equal(AgentState.Inactive, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.Inactive, await coordinator.ApplyProtectionAsync());
         Assert.Equal(1, _applier.Restores);
 
         _ids.Clear();
-        Assert.Equal(AgentState.Unregistered, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.Unregistered, await coordinator.ApplyProtectionAsync());
         Assert.Null(_status.ConnectionIssue);
     }
 
     [Fact]
     public async Task One_empty_verdict_is_held_the_second_goes_offline_or_internal()
     {
-        Assert.Equal(AgentState.Active, await _coordinator.ApplyProtectionAsync());
+        Registered();
+        var coordinator = Coordinator();
+        Assert.Equal(AgentState.Active, await coordinator.ApplyProtectionAsync());
         _applier.Interfaces.Clear();
-        Assert.Equal(AgentState.Active, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.Active, await coordinator.ApplyProtectionAsync());
         Assert.Equal(0, _applier.Restores);
-        Assert.Equal(AgentState.Offline, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.Offline, await coordinator.ApplyProtectionAsync());
         Assert.Equal(1, _applier.Restores);
 
         _applier.AnyInternal = true;                      // nothing managed: no hold
-        Assert.Equal(AgentState.InternalNetwork, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.InternalNetwork, await coordinator.ApplyProtectionAsync());
     }
 
     [Fact]
     public async Task A_captive_portal_comes_before_a_missing_assignment()
     {
+        Registered();
+        var coordinator = Coordinator();
         _ids.Save(_ids.Load()! with { DohUrl = "" });
         _applier.Captive = true;
-        Assert.Equal(AgentState.Inactive, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.Inactive, await coordinator.ApplyProtectionAsync());
         Assert.StartsWith("Captive portal detected", _status.ConnectionIssue);
 
         _applier.Captive = false;
-        Assert.Equal(AgentState.AwaitingAssignment, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.AwaitingAssignment, await coordinator.ApplyProtectionAsync());
         Assert.StartsWith("Registered, but no DoH server assigned", _status.ConnectionIssue);
     }
 
     [Fact]
     public async Task Protection_fails_open_on_the_second_unreachable_probe_and_on_a_failed_apply()
     {
+        Registered();
+        var coordinator = Coordinator();
         _applier.Reachable = false;
-        Assert.Equal(AgentState.Active, await _coordinator.ApplyProtectionAsync());
-        Assert.Equal(AgentState.Inactive, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.Active, await coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.Inactive, await coordinator.ApplyProtectionAsync());
         Assert.StartsWith("Can't reach the DoH server (no IPv4/IPv6 route)", _status.ConnectionIssue);
         Assert.Empty(_applier.Managed);
 
         _applier.Reachable = true;
         _applier.Ready = false;
         _applier.ReadinessError = "DoH server misconfigured";
-        Assert.Equal(AgentState.Inactive, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.Inactive, await coordinator.ApplyProtectionAsync());
         Assert.Equal("DoH server misconfigured", _status.ConnectionIssue);
 
         _applier.Ready = true;
         _applier.ProtectThrows = true;
-        Assert.Equal(AgentState.Inactive, await _coordinator.ApplyProtectionAsync());
+        Assert.Equal(AgentState.Inactive, await coordinator.ApplyProtectionAsync());
         Assert.Equal("Failed to apply DNS settings to the network adapter.", _status.ConnectionIssue);
     }
 }
