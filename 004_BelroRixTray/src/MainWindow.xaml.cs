@@ -377,7 +377,7 @@ public partial class MainWindow : Window
         {
             TrayLog.Warn("registry read for BackendBaseUrl failed — using default", ex);
         }
-        return "https://backend.belrorix.example";
+        return BelroRix.Core.Configuration.BackendConstants.DefaultBaseUrl;
     }
 
     private void SetRegistrationNotice(string? text, bool isError = false)

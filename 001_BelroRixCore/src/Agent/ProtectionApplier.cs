@@ -114,8 +114,9 @@ public sealed class ProtectionApplier : IProtectionApplier
             cts.CancelAfter(ConnectTimeout);
             try
             {
-                using var tcp = new TcpClient(System.Net.IPAddress.Parse(ip).AddressFamily);
-                await tcp.ConnectAsync(System.Net.IPAddress.Parse(ip), port, cts.Token);
+                var address = System.Net.IPAddress.Parse(ip);
+                using var tcp = new TcpClient(address.AddressFamily);
+                await tcp.ConnectAsync(address, port, cts.Token);
                 return true;
             }
             catch (Exception ex) when (ex is SocketException || ex is OperationCanceledException && !ct.IsCancellationRequested)
