@@ -1,8 +1,11 @@
 using System.Net;
 using BelroRix.Core.Agent;
 using BelroRix.Core.Backend;
+using BelroRix.Core.Dns;
+using BelroRix.Core.Extension;
 using BelroRix.Ipc;
 using BelroRix.Service;
+using BelroRix.Stubs;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BelroRix.Tests;
@@ -93,5 +96,62 @@ public class ServiceTests : IDisposable
         Assert.Equal((false, "Unregistered", false), (gone.Status!.Registered, gone.Status.State, gone.Status.ToggleLocked));
         Assert.Null(_ids.Load());
         Assert.Equal(1, _applier.Restores);
+    }
+
+    [Fact]
+    public async Task Refresh_checks_in_and_returns_the_backends_new_values()
+    {
+        _ids.Save(new DeviceIdentity("id-1", "dev-1", "http://backend.test", "https://old.example/q", "old"));
+
+        var refreshed = await _worker.HandleAsync(new IpcRequest(IpcCommand.Refresh), default);
+
+        Assert.True(refreshed.Ok);
+        Assert.Equal(("Active", "https://doh.example/q", "welcome"),
+            (refreshed.Status!.State, refreshed.Status.DohUrl, refreshed.Status.AuxMessage));
+    }
+
+    [Fact]
+    public async Task At_start_the_installers_pending_token_registers_with_the_default_backend_and_is_removed()
+    {
+        var token = Path.Combine(_dir.Path, "pending-token");
+        File.WriteAllText(token, " T-1\n");
+
+        await _worker.StartAsync(default);
+        for (var waited = 0; (_ids.Load() is null || File.Exists(token)) && waited < 10_000; waited += 50)
+            await Task.Delay(50);
+        await _worker.StopAsync(default);
+
+        Assert.False(File.Exists(token));
+        Assert.Equal(("dev-1", "http://backend.test"), (_ids.Load()!.Device, _ids.Load()!.RegistrationServerUrl));
+    }
+
+    [Fact]
+    public void Install_adds_the_extension_policy_and_uninstall_removes_it_and_hands_back_snapshotted_adapters()
+    {
+        var saved = (Environment.GetEnvironmentVariable("BELRORIX_DATA_DIR"), Environment.GetEnvironmentVariable("BELRORIX_EXTENSION_ID"));
+        Environment.SetEnvironmentVariable("BELRORIX_DATA_DIR", _dir.Path);
+        Environment.SetEnvironmentVariable("BELRORIX_EXTENSION_ID", "ext-1");
+        var registry = new JsonRegistry(Path.Combine(_dir.Path, "registry.json"));
+        int Run(string flag) => (int)typeof(AgentWorker).Assembly.EntryPoint!.Invoke(null, new object[] { new[] { flag } })!;
+        try
+        {
+            Assert.Equal(0, Run("--install"));
+            Assert.All(ExtensionPolicy.Keys, key => Assert.Equal("ext-1;https://clients2.google.com/service/update2/crx",
+                registry.ReadValues(key).GetValueOrDefault("1")));
+
+            // "lo" is not on the proxy and reports the machine's servers, so its snapshot is stale
+            // and dropped; an adapter that reports no servers keeps its snapshot.
+            var snapshots = new KeyValueDnsSnapshotStore(registry);
+            snapshots.Save("lo", AdapterDnsSettings.Dhcp);
+            snapshots.Save("no-such-adapter", AdapterDnsSettings.Dhcp);
+            Assert.Equal(0, Run("--uninstall"));
+            Assert.All(ExtensionPolicy.Keys, key => Assert.Empty(registry.ReadValues(key)));
+            Assert.Equal(new[] { "dns-snapshot::no-such-adapter" }, registry.Keys());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BELRORIX_DATA_DIR", saved.Item1);
+            Environment.SetEnvironmentVariable("BELRORIX_EXTENSION_ID", saved.Item2);
+        }
     }
 }
