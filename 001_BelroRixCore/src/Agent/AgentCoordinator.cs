@@ -23,8 +23,8 @@ public sealed class AgentCoordinator
     // callers are serialized instead of the last writer winning.
     private readonly SemaphoreSlim _applyGate = new(1, 1);
     /// <summary>
-    /// This gate is separate from _applyGate, so a check-in and a protection pass can overlap. Each
-    /// gate only serializes calls to its own method.
+    /// This gate is separate from _applyGate, so a check-in and a protection pass can overlap; only
+    /// a revocation also takes _applyGate, so it never lands in the middle of a pass.
     /// </summary>
     private readonly SemaphoreSlim _checkInGate = new(1, 1);
 
@@ -122,10 +122,19 @@ public sealed class AgentCoordinator
         catch (BackendException ex) when (ex.IsAuthError)
         {
             // An auth error means the device was revoked. DNS is restored before the identity is
-            // cleared, and the policy is reset to its unseen default.
-            await _prot.RestoreAllAsync(ct);
-            _store.Clear();
-            _protState.SetPolicy(AppTogglePolicy.None);
+            // cleared, and the policy is reset to its unseen default. A running pass finishes first,
+            // so it cannot apply protection again after the restore.
+            await _applyGate.WaitAsync(ct);
+            try
+            {
+                await _prot.RestoreAllAsync(ct);
+                _store.Clear();
+                _protState.SetPolicy(AppTogglePolicy.None);
+            }
+            finally
+            {
+                _applyGate.Release();
+            }
             return new CheckInResult(true, null, CheckinScheduler.Min);
         }
         catch (OperationCanceledException)

@@ -73,6 +73,8 @@ public sealed class DnscryptProcess : IDnscryptProcess, IDisposable
             // Starting while a child is alive is a no-op; new settings only take effect through
             // ReloadAsync.
             if (IsRunning) return;
+            // A child that exited on its own is still held; release it before the new one replaces it.
+            KillAndCleanup();
 
             // A supervised proxy that survived the previous session still owns
             // port 53, so the new instance would die with "bind: Only one usage

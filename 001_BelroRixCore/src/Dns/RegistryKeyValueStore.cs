@@ -68,9 +68,13 @@ public sealed class RegistryKeyValueStore : IKeyValueStore
         lock (_gate)
         {
             // The file is saved only when the cache held the key; the registry value is deleted
-            // either way.
-            if (_cache.Remove(key))
-                SaveToFile();
+            // either way, unless the backup cannot be rewritten: it would bring the key back on the
+            // next start, so then nothing is deleted and the failure is thrown.
+            if (_cache.Remove(key, out var removed) && !SaveToFile())
+            {
+                _cache[key] = removed;
+                throw new IOException($"Could not rewrite {BackupPath}; '{key}' was not deleted.");
+            }
 
             using var key2 = Registry.LocalMachine.OpenSubKey(SubKey, writable: true);
             key2?.DeleteValue(key, throwOnMissingValue: false);
@@ -107,16 +111,18 @@ public sealed class RegistryKeyValueStore : IKeyValueStore
         }
     }
 
-    private void SaveToFile()
+    private bool SaveToFile()
     {
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(BackupPath)!);
-            // Failures writing the backup are swallowed, leaving the registry as the only copy.
+            // Set goes on after a failed write, leaving the registry as the only copy.
             File.WriteAllText(BackupPath, JsonSerializer.Serialize(_cache));
+            return true;
         }
         catch
         {
+            return false;
         }
     }
 }
